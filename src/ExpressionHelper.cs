@@ -1,0 +1,27 @@
+using System.Linq.Expressions;
+
+namespace DataAbstractor
+{
+    public static class ExpressionHelper
+    {
+        /// <summary>
+        /// Accepts x =&gt; x.Prop, and the Convert node the compiler adds when a value type
+        /// property is boxed to object; anything else gives null.
+        /// </summary>
+        public static string GetPropertyName(Expression expression)
+        {
+            var mberExpression = expression as MemberExpression;
+            if (mberExpression != null)
+            {
+                return mberExpression.Member.Name;
+            }
+            var unaryExpression = expression as UnaryExpression;
+            if (unaryExpression == null)
+            {
+                return null;
+            }
+            mberExpression = unaryExpression.Operand as MemberExpression;
+            return mberExpression != null ? mberExpression.Member.Name : null;
+        }
+    }
+}
