@@ -57,6 +57,7 @@ namespace DataAbstractor.Tests
             DataAbstractor.Initialise();
             Assert.Equal("n", new InitEntity { Name = "n" }.To<InitDto>().Label);
 
+            // A second full run would reject this incomplete map.
             DataAbstractor.Map<Unmapped, InitEntity>();
             DataAbstractor.Initialise();
         }
