@@ -25,6 +25,12 @@ namespace DataAbstractor
         /// </summary>
         private static readonly Dictionary<KeyValuePair<Type, Type>, MapEntry> Maps;
         private static State state;
+        /// <summary>
+        /// Each source object whose copy is being built on this thread, with that copy, innermost
+        /// last.
+        /// </summary>
+        [ThreadStatic]
+        private static List<KeyValuePair<object, object>> copiesInProgress;
 
         static DataAbstractor()
         {
@@ -48,11 +54,11 @@ namespace DataAbstractor
                 return;
             }
             state = State.Initialising;
-            // Every non-interface type implementing IDataAbstractorMapping, abstract ones
-            // included, is instantiated through its parameterless constructor, so each needs one.
+            // Every concrete type implementing IDataAbstractorMapping is instantiated through its
+            // parameterless constructor, so each needs one.
             var entries = AppDomain.CurrentDomain.GetAssemblies()
                                    .SelectMany(i => i.GetTypes())
-                                   .Where(i => !i.IsInterface && typeof(IDataAbstractorMapping).IsAssignableFrom(i))
+                                   .Where(i => !i.IsInterface && !i.IsAbstract && typeof(IDataAbstractorMapping).IsAssignableFrom(i))
                                    .Select(i => Activator.CreateInstance(i))
                                    .ToArray();
             foreach (IDataAbstractorMapping entry in entries)
@@ -94,8 +100,16 @@ namespace DataAbstractor
             {
                 throw new ArgumentNullException("source");
             }
-            // Any enumerable destination is filled as a List of its first generic argument, so the
-            // destination type must be generic and assignable from List.
+            // A source reached again while its copy is being built, such as a parent through its
+            // child, gets that copy rather than a new one that would recurse without end.
+            object copy = CopyInProgress(source, destinationType);
+            if (copy != null)
+            {
+                return copy;
+            }
+            // An array destination is filled as an array of its element type; any other enumerable
+            // destination as a List of its first generic argument, so it must be generic and
+            // assignable from List.
             if (destinationType.GetInterfaces().Contains(typeof(IEnumerable)))
             {
                 var items = source as IEnumerable;
@@ -105,15 +119,31 @@ namespace DataAbstractor
                 {
                     return null;
                 }
-                Type type = destinationType.GetGenericArguments()[0];
+                Type type = destinationType.IsArray ? destinationType.GetElementType() : destinationType.GetGenericArguments()[0];
                 Type listType = typeof(List<>).MakeGenericType(type);
                 var list = (IList)Activator.CreateInstance(listType);
                 foreach (object item in items)
                 {
+                    // Strings and value types have no properties to copy, so they are added as they are.
+                    if (type.IsValueType || type == typeof(string))
+                    {
+                        list.Add(item);
+                        continue;
+                    }
                     // Each element type needs a parameterless constructor.
-                    object destination = Activator.CreateInstance(type);
-                    Copy(destination, item, deepCopy);
+                    object destination = CopyInProgress(item, type);
+                    if (destination == null)
+                    {
+                        destination = Activator.CreateInstance(type);
+                        Copy(destination, item, deepCopy);
+                    }
                     list.Add(destination);
+                }
+                if (destinationType.IsArray)
+                {
+                    var array = Array.CreateInstance(type, list.Count);
+                    list.CopyTo(array, 0);
+                    return array;
                 }
                 return list;
             }
@@ -144,7 +174,28 @@ namespace DataAbstractor
             {
                 throw new MapException("Not all elements are mapped");
             }
-            map.Perform(destination, source, deepCopy);
+            if (copiesInProgress == null)
+            {
+                copiesInProgress = new List<KeyValuePair<object, object>>();
+            }
+            copiesInProgress.Add(new KeyValuePair<object, object>(source, destination));
+            try
+            {
+                map.Perform(destination, source, deepCopy);
+            }
+            finally
+            {
+                copiesInProgress.RemoveAt(copiesInProgress.Count - 1);
+            }
+        }
+
+        private static object CopyInProgress(object source, Type destinationType)
+        {
+            if (copiesInProgress == null)
+            {
+                return null;
+            }
+            return copiesInProgress.LastOrDefault(i => ReferenceEquals(i.Key, source) && destinationType.IsInstanceOfType(i.Value)).Value;
         }
 
         /// <summary>

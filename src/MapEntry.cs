@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 
@@ -72,15 +73,23 @@ namespace DataAbstractor
                 if (value != null)
                 {
                     Type type = value.GetType();
+                    Type propertyType = Nullable.GetUnderlyingType(item.Key.PropertyType) ?? item.Key.PropertyType;
                     // Strings are classes but immutable, so they are always assigned as is.
                     if (type.IsClass && type != typeof (string))
                     {
-                        if (deepCopy)
+                        if (deepCopy || !item.Key.PropertyType.IsInstanceOfType(value))
                         {
                             // The nested value is rebuilt as the destination property's type,
-                            // through its own map.
-                            value = DataAbstractor.To(item.Key.PropertyType, value, true);
+                            // through its own map; a shallow copy rebuilds it only when the
+                            // property cannot hold it.
+                            value = DataAbstractor.To(item.Key.PropertyType, value, deepCopy);
                         }
+                    }
+                    // A value of another value type, such as an int for a long? property, is
+                    // converted to the property's type.
+                    else if (type != propertyType && propertyType.IsValueType && !propertyType.IsEnum && value is IConvertible)
+                    {
+                        value = Convert.ChangeType(value, propertyType, CultureInfo.InvariantCulture);
                     }
                 }
                 item.Key.SetValue(destination, value, null);

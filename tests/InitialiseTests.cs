@@ -39,6 +39,11 @@ namespace DataAbstractor.Tests
             }
         }
 
+        public abstract class AbstractMapping : IDataAbstractorMapping
+        {
+            public abstract void InitialiseMapping();
+        }
+
         [Fact]
         public void InitialiseRunsMappingsAndRejectsIncompleteMaps()
         {

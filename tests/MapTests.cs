@@ -76,6 +76,7 @@ namespace DataAbstractor.Tests
         public class Line
         {
             public string Name { get; set; }
+            public Order Order { get; set; }
         }
 
         public class LineDto
@@ -87,12 +88,18 @@ namespace DataAbstractor.Tests
         {
             public Line Line { get; set; }
             public List<Line> Lines { get; set; }
+            public List<string> Tags { get; set; }
+            public int[] Codes { get; set; }
+            public int Count { get; set; }
         }
 
         public class OrderDto
         {
             public LineDto Line { get; set; }
             public List<LineDto> Lines { get; set; }
+            public List<string> Tags { get; set; }
+            public int[] Codes { get; set; }
+            public long? Count { get; set; }
         }
 
         [Fact]
@@ -100,15 +107,25 @@ namespace DataAbstractor.Tests
         {
             DataAbstractor.Map<LineDto, Line>().From(d => d.Title).To(s => s.Name);
             DataAbstractor.Map<OrderDto, Order>().From(d => d.Line).To(s => s.Line);
-            var order = new Order { Line = new Line { Name = "a" }, Lines = new List<Line> { new Line { Name = "b" } } };
+            var order = new Order { Line = new Line { Name = "a" }, Lines = new List<Line> { new Line { Name = "b" } }, Tags = new List<string> { "t" }, Codes = new[] { 7 }, Count = 2 };
+            order.Line.Order = order;
+            order.Lines[0].Order = order;
 
             var deep = new OrderDto().DeepCopyFrom(order);
             var shallow = new Order().ShallowCopyFrom(order);
+            var shallowDto = new OrderDto().ShallowCopyFrom(order);
+            var line = order.Lines[0].To<Line>();
 
             Assert.Equal("a", deep.Line.Title);
             Assert.Equal("b", deep.Lines[0].Title);
+            Assert.Equal(new[] { "t" }, deep.Tags);
+            Assert.Equal(new[] { 7 }, deep.Codes);
+            Assert.Equal(2L, deep.Count);
             Assert.Same(order.Line, shallow.Line);
             Assert.Same(order.Lines, shallow.Lines);
+            Assert.Equal("b", shallowDto.Lines[0].Title);
+            Assert.Same(line, line.Order.Lines[0]);
+            Assert.Same(line.Order, line.Order.Line.Order);
             Assert.Throws<ArgumentNullException>(() => DataAbstractor.Copy(null, order, true));
         }
 
