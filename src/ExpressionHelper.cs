@@ -10,18 +10,18 @@ namespace DataAbstractor
         /// </summary>
         public static string GetPropertyName(Expression expression)
         {
-            var mberExpression = expression as MemberExpression;
-            if (mberExpression != null)
+            var memberExpression = expression as MemberExpression;
+            if (memberExpression != null)
             {
-                return mberExpression.Member.Name;
+                return memberExpression.Member.Name;
             }
             var unaryExpression = expression as UnaryExpression;
             if (unaryExpression == null)
             {
                 return null;
             }
-            mberExpression = unaryExpression.Operand as MemberExpression;
-            return mberExpression != null ? mberExpression.Member.Name : null;
+            memberExpression = unaryExpression.Operand as MemberExpression;
+            return memberExpression != null ? memberExpression.Member.Name : null;
         }
     }
 }
