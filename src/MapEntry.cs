@@ -34,11 +34,11 @@ namespace DataAbstractor
                     i => i,
                     i =>
                         {
-                            var targetValue = sourceClassGetters.FirstOrDefault(j => j.Name == i.Name);
+                            var sourceProperty = sourceClassGetters.FirstOrDefault(j => j.Name == i.Name);
                             // Auto-matched by name only when the types line up: a class property
                             // of a different type that is not enumerable stays unmapped (null) and
                             // needs an explicit rule.
-                            return targetValue == null || (i.PropertyType.IsClass && targetValue.PropertyType != i.PropertyType && !i.PropertyType.GetInterfaces().Contains(typeof(IEnumerable))) ? null : new MapValue { ToClassMember = targetValue };
+                            return sourceProperty == null || (i.PropertyType.IsClass && sourceProperty.PropertyType != i.PropertyType && !i.PropertyType.GetInterfaces().Contains(typeof(IEnumerable))) ? null : new MapValue { ToClassMember = sourceProperty };
                         });
         }
 

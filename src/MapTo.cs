@@ -37,13 +37,13 @@ namespace DataAbstractor
                 throw new ArgumentException("Unable to get member name from source");
             }
             // Searches public properties of the declared TSource, not the runtime source type.
-            var targetItem = typeof(TSource).GetProperties().FirstOrDefault(i => i.Name == name && i.CanRead);
-            if (targetItem == null)
+            var sourceProperty = typeof(TSource).GetProperties().FirstOrDefault(i => i.Name == name && i.CanRead);
+            if (sourceProperty == null)
             {
                 throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, "Unable to locate the field {0} in source class", name));
             }
 
-            mapping.SetMap(destinationClassPropertyName, new MapEntry.MapValue { ToClassMember = targetItem });
+            mapping.SetMap(destinationClassPropertyName, new MapEntry.MapValue { ToClassMember = sourceProperty });
             return new MapFrom<TDestination, TSource>(mapping);
         }
     }
