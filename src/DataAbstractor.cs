@@ -166,9 +166,7 @@ namespace DataAbstractor
                 throw new ArgumentNullException("source");
             }
 
-            Type destinationType = destination.GetType();
-
-            var map = GetMap(destinationType, source.GetType());
+            var map = GetMap(destination.GetType(), source.GetType());
             // Checked on every copy, so a map left incomplete fails here even when not pre-mapped.
             if (AllPropertiesMustBeMapped && !map.IsFullyMapped)
             {
