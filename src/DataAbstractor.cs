@@ -72,7 +72,7 @@ namespace DataAbstractor
                 if (!map.IsFullyMapped)
                 {
                     // Joins the names with ", ", for example "Id, Name".
-                    var notMapped = map.FieldsNotMapped.Aggregate(string.Empty, (s, s1) => s + (string.IsNullOrEmpty(s) ? string.Empty : ", ") + s1);
+                    var notMapped = map.FieldsNotMapped.Aggregate(string.Empty, (names, name) => names + (string.IsNullOrEmpty(names) ? string.Empty : ", ") + name);
                     throw new MapException(string.Format(CultureInfo.CurrentCulture, "The mapping for type {0} to {1} is incomplete. Please map the fields: {2}", map.Source, map.Destination, notMapped));
                 }
             }
